@@ -59,6 +59,7 @@ namespace SoulFly
 
             if (!Validate())
             {
+                SoulFlyPlugin.Debug("玩家状态已失效，结束灵魂出窍。");
                 Exit();
                 return;
             }
@@ -94,7 +95,11 @@ namespace SoulFly
         private void Enter()
         {
             PlayerController pc = PlayerController.instance;
-            if (pc == null || pc.playerAvatarScript == null) return;
+            if (pc == null || pc.playerAvatarScript == null)
+            {
+                SoulFlyPlugin.Debug("找不到玩家，无法进入灵魂出窍。");
+                return;
+            }
 
             Camera cam = GameDirector.instance != null ? GameDirector.instance.MainCamera : null;
             if (cam == null)
@@ -104,7 +109,11 @@ namespace SoulFly
             }
 
             PlayerAvatar avatar = pc.playerAvatarScript;
-            if (IsDead(avatar)) return;
+            if (IsDead(avatar))
+            {
+                SoulFlyPlugin.Debug("角色已死亡或正在观战，无法进入灵魂出窍。");
+                return;
+            }
 
             playerController = pc;
             playerAvatar = avatar;
