@@ -174,9 +174,7 @@ namespace SoulFly
             if (mainCamera == null) return;
             // The camera returns to its original parent, or to the aim transform if the parent is
             // gone. If neither exists, it stays detached.
-            Transform parent = cameraParent != null ? cameraParent
-                : aimTransform != null ? aimTransform
-                : null;
+            Transform parent = cameraParent != null ? cameraParent : aimTransform;
             if (parent == null) return;
             // Reparent without keeping the world pose, then zero the local pose so the camera
             // snaps to the parent's origin.
